@@ -94,9 +94,6 @@ namespace SocketSDK
                 return false;
             }
 
-            Thread threadOpen = new Thread(OpenPortThread);
-            threadOpen.Start();
-
             if (commandEnd == null)
             {
                 commandEnd = new System.Threading.ManualResetEvent(false);
@@ -105,6 +102,8 @@ namespace SocketSDK
             {
                 commandEnd.Reset();
             }
+            Thread threadOpen = new Thread(OpenPortThread);
+            threadOpen.Start();
             commandEnd.WaitOne();
 
             if (LastError == SocketErrorDefine.SocketConnectOK)
