@@ -116,7 +116,7 @@ namespace SocketSDK
             return bRet;
         }
 
-        private static SocketErrorDefine GetLastError()
+        public static SocketErrorDefine GetLastError()
         {
             return LastError;
         }
@@ -609,6 +609,11 @@ namespace SocketSDK
         public static string GetReceiveString()
         {
             return receiveBuffer;
+        }
+
+        public static string GetErrorString()
+        {
+            return errString;
         }
 
         /// <summary>
