@@ -77,7 +77,7 @@ namespace SocketSDK
             LastError = SocketErrorDefine.CommNotComplete;
             bAbort = false;
 
-            if (string.IsNullOrEmpty(NetworkIP))
+            if (string.IsNullOrEmpty(NetworkIP) || !IPAddress.TryParse(NetworkIP, out _))
             {
                 LastError = SocketErrorDefine.ParametersError;
                 return false;
@@ -178,7 +178,17 @@ namespace SocketSDK
             }
             // Returns at once. OnConnect runs later on a thread-pool thread, and OpenPortThread
             // waits for it.
-            clientSocket.BeginConnect(endPoint, new AsyncCallback(OnConnect), null);
+            try
+            {
+                clientSocket.BeginConnect(endPoint, new AsyncCallback(OnConnect), null);
+            }
+            catch (Exception excp)
+            {
+                // For example, the socket is still connected from an earlier OpenPort.
+                LastError = SocketErrorDefine.SocketConnectFail;
+                errString = excp.Message;
+                return false;
+            }
 
             return true;
         }
@@ -455,20 +465,26 @@ namespace SocketSDK
             // At most 512 bytes are taken per call.
             byte[] cByte = new byte[512];
             receiveBuffer = "";
-            if (clientSocket.Receive(cByte) > 0)
+            try
             {
-                string[] delimiter = { "\0" };
-                // The full 512-byte array is decoded, and unused bytes become NULs. For example, a
-                // reply "1" gives "1\0\0…", and the split keeps "1".
-                string cRecvStr = System.Text.Encoding.UTF8.GetString(cByte);
-                string[] result = cRecvStr.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
-                if (result.Length > 0)
+                if (clientSocket.Receive(cByte) > 0)
                 {
-                    receiveBuffer += result[0];
+                    string[] delimiter = { "\0" };
+                    // The full 512-byte array is decoded, and unused bytes become NULs. For example, a
+                    // reply "1" gives "1\0\0…", and the split keeps "1".
+                    string cRecvStr = System.Text.Encoding.UTF8.GetString(cByte);
+                    string[] result = cRecvStr.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
+                    if (result.Length > 0)
+                    {
+                        receiveBuffer += result[0];
+                    }
                 }
             }
-
-            gate.Release();
+            finally
+            {
+                // A failed receive throws to the caller; the gate is released all the same.
+                gate.Release();
+            }
 
             return bRet;
         }
@@ -533,7 +549,7 @@ namespace SocketSDK
 
             try
             {
-                clientSocket.EndReceive(result);
+                int count = clientSocket.EndReceive(result);
                 string[] delimiter = { "\0" };
                 // Trailing zeros from the cleared buffer become NUL characters. Splitting on NUL
                 // keeps only the first run of text, so anything after an embedded NUL is dropped.
@@ -543,9 +559,8 @@ namespace SocketSDK
                 {
                     receiveBuffer += result2[0];
                 }
-                // Also reached when EndReceive returns 0 bytes. In that case receiveBuffer stays
-                // "" but the call still reports success.
-                LastError = SocketErrorDefine.SocketReceiveCommandOK;
+                // 0 bytes means the printer closed the connection, and the read fails.
+                LastError = count > 0 ? SocketErrorDefine.SocketReceiveCommandOK : SocketErrorDefine.SocketReceiveCommandFail;
             }
             catch (Exception excp)
             {

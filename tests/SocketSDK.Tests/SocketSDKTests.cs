@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using PrinterStub;
 using Xunit;
 
@@ -34,10 +35,26 @@ namespace SocketSDK.Tests
             Assert.True(SpinWait.SpinUntil(condition, 5000));
         }
 
+        /// <summary>
+        /// Opens the port to a bare listener in place of the stand-in and returns the printer's end.
+        /// </summary>
+        private static Socket OpenToBareListener()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            SocketSDK.PortNo = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.True(SocketSDK.OpenPort());
+            Socket peer = listener.AcceptSocket();
+            listener.Stop();
+            return peer;
+        }
+
         [Fact]
         public void OpenAndSendStringAndBytes()
         {
             Assert.True(SocketSDK.OpenPort());
+            Assert.False(SocketSDK.OpenPort());
+            Assert.Equal(SocketSDK.SocketErrorDefine.SocketConnectFail, SocketSDK.GetLastError());
             Assert.True(SocketSDK.SendStringToPrinter("caf\u00e9\r\n"));
             Assert.True(SocketSDK.SendStringToPrinter(Encoding.ASCII.GetBytes("B\r\n")));
             WaitFor(() => printer.Received.Length >= 9);
@@ -55,6 +72,15 @@ namespace SocketSDK.Tests
             Assert.True(SocketSDK.SendStringToPrinter("^XSET,ACTIVERESPONSE\r\n"));
             Assert.False(SocketSDK.BlockReadString());
             Assert.Equal("1\r\n", SocketSDK.GetReceiveString());
+
+            // A reset during the blocking read leaves the port free for the next call.
+            SocketSDK.ClosePort();
+            Socket peer = OpenToBareListener();
+            peer.LingerState = new LingerOption(true, 0);
+            peer.Close();
+            Assert.Throws<SocketException>(() => SocketSDK.BlockReadString());
+            SocketSDK.PortNo = printer.Port;
+            Assert.True(SocketSDK.OpenPort());
         }
 
         [Fact]
@@ -79,14 +105,26 @@ namespace SocketSDK.Tests
             Assert.Equal(0, SocketSDK.DisableActiveResponseNetworkProcess());
             SocketSDK.RestoreActiveResponseNetworkProcess();
             WaitFor(() => printer.ActiveResponse == 1);
+
+            // A printer that closes its side gives no setting, so the call fails.
+            SocketSDK.ClosePort();
+            Socket peer = OpenToBareListener();
+            peer.Shutdown(SocketShutdown.Send);
+            Task<int> disable = Task.Run(SocketSDK.DisableActiveResponseNetworkProcess);
+            Assert.True(disable.Wait(5000));
+            Assert.Equal(-1, disable.Result);
+            peer.Close();
         }
 
         [Fact]
         public void OpenPortFailsWithoutAddressOrListener()
         {
-            SocketSDK.NetworkIP = "";
-            Assert.False(SocketSDK.OpenPort());
-            Assert.Equal(SocketSDK.SocketErrorDefine.ParametersError, SocketSDK.GetLastError());
+            foreach (string address in new[] { "", "not an address" })
+            {
+                SocketSDK.NetworkIP = address;
+                Assert.False(SocketSDK.OpenPort());
+                Assert.Equal(SocketSDK.SocketErrorDefine.ParametersError, SocketSDK.GetLastError());
+            }
 
             TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
             closed.Start();
