@@ -155,6 +155,7 @@ namespace SocketSDK
              // IP device number, ex: 169.254.7.91
             if (clientSocket == null || !clientSocket.Connected)
             {
+                clientSocket?.Close();
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
                 if (clientSocket == null)
                 {
@@ -199,6 +200,14 @@ namespace SocketSDK
             // bAbort is set on both paths so the worker stops polling whatever the outcome.
             if (clientSocket == null || !clientSocket.Connected)
             {
+                try
+                {
+                    clientSocket.EndConnect(result);
+                }
+                catch (Exception excp)
+                {
+                    errString = excp.Message;
+                }
                 LastError = SocketErrorDefine.SocketConnectFail;
                 bAbort = true;
                 return;
@@ -253,7 +262,7 @@ namespace SocketSDK
             LastError = SocketErrorDefine.CommNotComplete;
             bAbort = false;
 
-            if (!clientSocket.Connected)
+            if (clientSocket == null || !clientSocket.Connected)
             {
                 LastError = SocketErrorDefine.SocketDisconnectedWhenStartToSend;
                 return false;
@@ -303,12 +312,12 @@ namespace SocketSDK
             bool bRet = false;
             // This value is replaced by timeoutInterval in SetupClientSocketSend before the data
             // is sent.
-            clientSocket.SendTimeout = 60000;
+            clientSocket?.SendTimeout = 60000;
 
             LastError = SocketErrorDefine.CommNotComplete;
             bAbort = false;
 
-            if (!clientSocket.Connected)
+            if (clientSocket == null || !clientSocket.Connected)
             {
                 LastError = SocketErrorDefine.SocketDisconnectedWhenStartToSend;
                 return false;
@@ -444,7 +453,7 @@ namespace SocketSDK
             LastError = SocketErrorDefine.CommNotComplete;
             bAbort = false;
 
-            if (!clientSocket.Connected)
+            if (clientSocket == null || !clientSocket.Connected)
             {
                 LastError = SocketErrorDefine.SocketDisconnectedWhenStartToReceive;
                 return false;
@@ -496,7 +505,7 @@ namespace SocketSDK
             LastError = SocketErrorDefine.CommNotComplete;
             bAbort = false;
 
-            if (!clientSocket.Connected)
+            if (clientSocket == null || !clientSocket.Connected)
             {
                 LastError = SocketErrorDefine.SocketDisconnectedWhenStartToReceive;
                 return false;
