@@ -563,10 +563,10 @@ namespace SocketSDK
                 // Trailing zeros from the cleared buffer become NUL characters. Splitting on NUL
                 // keeps only the first run of text, so anything after an embedded NUL is dropped.
                 string recv = System.Text.Encoding.UTF8.GetString(packetBuffer);
-                string[] result2 = recv.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
-                if (result2.Length > 0)
+                string[] parts = recv.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length > 0)
                 {
-                    receiveBuffer += result2[0];
+                    receiveBuffer += parts[0];
                 }
                 // 0 bytes means the printer closed the connection, and the read fails.
                 LastError = count > 0 ? SocketErrorDefine.SocketReceiveCommandOK : SocketErrorDefine.SocketReceiveCommandFail;
